@@ -1,4 +1,0 @@
-internal struct Defines
-{
-  public const string ModuleName = "LICENSES";
-}
