@@ -298,7 +298,10 @@ namespace Ixvera.Proglibs.Ipc2
                     {
                         throw new IOException("Refused a client with protocol checksum " + chksum);
                     }
-                    mStubs[0] = mServer.StubFactory(null, 0, this);
+                    lock (mStubs)
+                    {
+                        mStubs[0] = mServer.StubFactory(null, 0, this);
+                    }
                 }
                 while (true)
                 {
