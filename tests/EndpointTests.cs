@@ -106,6 +106,15 @@ public class EndpointTests : LicensesServer, IModuleEndpoint
     }
 
     [Fact]
+    public async Task TrackProxies_DroppingTheSocketWithoutCloseReleasesItAll()
+    {
+        int stubId = await Connect(1);
+        IStub stub = mBroker.ServerConnection.GetStub(stubId);
+        mSocket.Abort();
+        Assert.True(SpinWait.SpinUntil(() => stub.DecreaseReferenceCount(0) == 0 && !mBroker.ServerConnection.IsConnected, 5000));
+    }
+
+    [Fact]
     public void TrackProxies_StoreAndRemoveKeepTheCount()
     {
         var proxies = new Dictionary<int, List<int>>();

@@ -209,47 +209,54 @@ namespace Ixvera.IFace.Licenses
       byte[] receiveBuffer = new byte[1048576];
       this.mSocket = wsContext.WebSocket;
       this.OnOpen();
-      while (this.mSocket.State == WebSocketState.Open)
+      try
       {
-        WebSocketReceiveResult webSocketReceiveResult = await this.mSocket.ReceiveAsync(new ArraySegment<byte>(receiveBuffer), CancellationToken.None);
-        if (webSocketReceiveResult.MessageType == WebSocketMessageType.Close)
+        while (this.mSocket.State == WebSocketState.Open)
         {
-          await this.OnClose();
-        }
-        else
-        {
-          int num = webSocketReceiveResult.Count;
-          while (!webSocketReceiveResult.EndOfMessage)
+          WebSocketReceiveResult webSocketReceiveResult = await this.mSocket.ReceiveAsync(new ArraySegment<byte>(receiveBuffer), CancellationToken.None);
+          if (webSocketReceiveResult.MessageType == WebSocketMessageType.Close)
           {
-            if (num >= 1048576)
-            {
-              string closeStatusDescription = string.Format("Maximum message size: {0} bytes.", (object) 1048576);
-              await this.mSocket.CloseAsync(WebSocketCloseStatus.MessageTooBig, closeStatusDescription, CancellationToken.None);
-              return;
-            }
-            webSocketReceiveResult = await this.mSocket.ReceiveAsync(new ArraySegment<byte>(receiveBuffer, num, 1048576 - num), CancellationToken.None);
-            num += webSocketReceiveResult.Count;
+            await this.OnClose();
           }
-          byte[] buffer = new byte[num];
-          Buffer.BlockCopy((Array) receiveBuffer, 0, (Array) buffer, 0, num);
-          if (this.mConnected && buffer[0] == LicensesBinaryEndpoint.OUTGOING)
+          else
           {
-            int id = BitConverter.ToInt32(buffer, 1);
-            int length = buffer.Length - 5;
-            ByteStream byteStream = this.mConnection.Allocate(length);
-            byteStream.Writer.Write(buffer, 5, length);
-            int proxyId = BitConverter.ToInt32(buffer, 5);
-            byte moduleId = buffer[9];
-            int methodId = BitConverter.ToInt32(buffer, 10);
-            ByteStream message = this.mConnection.Send(byteStream, true);
-            ArraySegment<byte> buffer1 = this.PrependDirectionAndId(LicensesBinaryEndpoint.OUTGOING, id, message);
-            this.mConnection.Free(message);
-            this.RemoveProxyIfNeeded(proxyId, moduleId, methodId, buffer);
-            this.StoreProxyIfNeeded(moduleId, methodId, buffer1);
-            this.mSendQueue.Add(buffer1);
+            int num = webSocketReceiveResult.Count;
+            while (!webSocketReceiveResult.EndOfMessage)
+            {
+              if (num >= 1048576)
+              {
+                string closeStatusDescription = string.Format("Maximum message size: {0} bytes.", (object) 1048576);
+                await this.mSocket.CloseAsync(WebSocketCloseStatus.MessageTooBig, closeStatusDescription, CancellationToken.None);
+                return;
+              }
+              webSocketReceiveResult = await this.mSocket.ReceiveAsync(new ArraySegment<byte>(receiveBuffer, num, 1048576 - num), CancellationToken.None);
+              num += webSocketReceiveResult.Count;
+            }
+            byte[] buffer = new byte[num];
+            Buffer.BlockCopy((Array) receiveBuffer, 0, (Array) buffer, 0, num);
+            if (this.mConnected && buffer[0] == LicensesBinaryEndpoint.OUTGOING)
+            {
+              int id = BitConverter.ToInt32(buffer, 1);
+              int length = buffer.Length - 5;
+              ByteStream byteStream = this.mConnection.Allocate(length);
+              byteStream.Writer.Write(buffer, 5, length);
+              int proxyId = BitConverter.ToInt32(buffer, 5);
+              byte moduleId = buffer[9];
+              int methodId = BitConverter.ToInt32(buffer, 10);
+              ByteStream message = this.mConnection.Send(byteStream, true);
+              ArraySegment<byte> buffer1 = this.PrependDirectionAndId(LicensesBinaryEndpoint.OUTGOING, id, message);
+              this.mConnection.Free(message);
+              this.RemoveProxyIfNeeded(proxyId, moduleId, methodId, buffer);
+              this.StoreProxyIfNeeded(moduleId, methodId, buffer1);
+              this.mSendQueue.Add(buffer1);
+            }
           }
         }
       }
+      catch (WebSocketException)
+      {
+      }
+      await this.OnClose();
     }
 
     public string GetProtocolChksum()
