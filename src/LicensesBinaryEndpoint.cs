@@ -59,8 +59,8 @@ namespace Ixvera.IFace.Licenses
     private void SetExceptionHandling()
     {
       Dus.Trace1("", "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 82, "SetExceptionHandling");
-      AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(this.CurrentDomain_UnhandledException);
-      TaskScheduler.UnobservedTaskException += new EventHandler<UnobservedTaskExceptionEventArgs>(this.TaskScheduler_UnobservedTaskException);
+      AppDomain.CurrentDomain.UnhandledException += this.CurrentDomain_UnhandledException;
+      TaskScheduler.UnobservedTaskException += this.TaskScheduler_UnobservedTaskException;
     }
 
     [SecurityCritical]
@@ -70,7 +70,7 @@ namespace Ixvera.IFace.Licenses
       if (Interlocked.Exchange(ref unhandledExceptionCount, 1) != 0)
         return;
       Exception exceptionObject = e.ExceptionObject as Exception;
-      Dus.Trace1(string.Format("Unhandled domain exception:{0}", (object) exceptionObject.Message), "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 100, "CurrentDomain_UnhandledException");
+      Dus.Trace1(string.Format("Unhandled domain exception:{0}", exceptionObject.Message), "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 100, "CurrentDomain_UnhandledException");
       Dus.UnhandledException(sender, exceptionObject, "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 101, "CurrentDomain_UnhandledException");
     }
 
@@ -80,9 +80,8 @@ namespace Ixvera.IFace.Licenses
     {
       if (Interlocked.Exchange(ref unhandledExceptionCount, 1) != 0)
         return;
-      AggregateException exception = e.Exception;
-      Dus.Trace1(string.Format("Unobserved task exception:{0}", (object) exception.Message), "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 112, "TaskScheduler_UnobservedTaskException");
-      Dus.UnhandledException(sender, (Exception) e.Exception, "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 113, "TaskScheduler_UnobservedTaskException");
+      Dus.Trace1(string.Format("Unobserved task exception:{0}", e.Exception.Message), "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 112, "TaskScheduler_UnobservedTaskException");
+      Dus.UnhandledException(sender, e.Exception, "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 113, "TaskScheduler_UnobservedTaskException");
     }
 
     public int GetModuleId(string moduleName)
@@ -93,7 +92,7 @@ namespace Ixvera.IFace.Licenses
     public void ProcessRequest(HttpContext context)
     {
       if (context.IsWebSocketRequest)
-        context.AcceptWebSocketRequest(new Func<AspNetWebSocketContext, Task>(this.HandleWebSocket));
+        context.AcceptWebSocketRequest(this.HandleWebSocket);
       else
         context.Response.StatusCode = 400;
     }
@@ -101,8 +100,8 @@ namespace Ixvera.IFace.Licenses
     private void OnOpen()
     {
       this.mUsedModules.Add("licenses");
-      this.mConnection = new ConnectionHandler(Ipc.CreateDataConnection("LICENSES"), (IReceiver) this, this.mUsedModules);
-      this.mSender = Task.Factory.StartNew((Action) (() =>
+      this.mConnection = new ConnectionHandler(Ipc.CreateDataConnection("LICENSES"), this, this.mUsedModules);
+      this.mSender = Task.Factory.StartNew(() =>
       {
         while (!this.mSendQueue.IsCompleted)
         {
@@ -114,7 +113,7 @@ namespace Ixvera.IFace.Licenses
           {
           }
         }
-      }));
+      });
       this.mConnected = true;
     }
 
@@ -122,7 +121,7 @@ namespace Ixvera.IFace.Licenses
     {
       byte[] array = new byte[5 + message.BaseStream.Length];
       array[0] = direction;
-      Buffer.BlockCopy((Array) BitConverter.GetBytes(id), 0, (Array) array, 1, 4);
+      Buffer.BlockCopy(BitConverter.GetBytes(id), 0, array, 1, 4);
       message.Reader.Read(array, 5, (int) message.BaseStream.Length);
       return new ArraySegment<byte>(array);
     }
@@ -151,29 +150,29 @@ namespace Ixvera.IFace.Licenses
 
     private void DestructAll()
     {
-      foreach (KeyValuePair<int, List<int>> mProxy in this.mProxies)
+      foreach (KeyValuePair<int, List<int>> proxy in this.mProxies)
       {
-        if (mProxy.Value.Count == 4)
+        if (proxy.Value.Count == 4)
         {
-          ByteStream byteStream = this.mConnection.Allocate(9);
-          byteStream.Writer.Write(mProxy.Key);
-          byteStream.Writer.Write((byte) mProxy.Value[1]);
-          byteStream.Writer.Write(mProxy.Value[3]);
-          this.mConnection.Free(this.mConnection.Send(byteStream, true));
+          ByteStream destructCall = this.mConnection.Allocate(9);
+          destructCall.Writer.Write(proxy.Key);
+          destructCall.Writer.Write((byte) proxy.Value[1]);
+          destructCall.Writer.Write(proxy.Value[3]);
+          this.mConnection.Free(this.mConnection.Send(destructCall, true));
         }
-        ByteStream byteStream1 = this.mConnection.Allocate(13);
-        byteStream1.Writer.Write(mProxy.Key);
-        byteStream1.Writer.Write((byte) mProxy.Value[1]);
-        byteStream1.Writer.Write(mProxy.Value[2]);
-        byteStream1.Writer.Write(mProxy.Value[0]);
-        this.mConnection.Free(this.mConnection.Send(byteStream1, true));
+        ByteStream removeRefCall = this.mConnection.Allocate(13);
+        removeRefCall.Writer.Write(proxy.Key);
+        removeRefCall.Writer.Write((byte) proxy.Value[1]);
+        removeRefCall.Writer.Write(proxy.Value[2]);
+        removeRefCall.Writer.Write(proxy.Value[0]);
+        this.mConnection.Free(this.mConnection.Send(removeRefCall, true));
       }
       this.mProxies.Clear();
     }
 
     private void RemoveProxyIfNeeded(int proxyId, byte moduleId, int methodId, byte[] message)
     {
-      if (moduleId != (byte) 0)
+      if (moduleId != 0)
         return;
       LicensesBinaryEndpoint.RemoveProxyIfNeeded(proxyId, methodId, message, this.mProxies);
     }
@@ -182,8 +181,8 @@ namespace Ixvera.IFace.Licenses
     {
       if ((MethodId) methodId != MethodId.DUMMY__REMOVE_REF)
         return;
-      int int32 = BitConverter.ToInt32(message, 14);
-      proxies[proxyId][0] -= int32;
+      int amount = BitConverter.ToInt32(message, 14);
+      proxies[proxyId][0] -= amount;
       if (proxies[proxyId][0] != 0)
         return;
       proxies.Remove(proxyId);
@@ -191,9 +190,9 @@ namespace Ixvera.IFace.Licenses
 
     private void StoreProxyIfNeeded(byte moduleId, int methodId, ArraySegment<byte> buffer)
     {
-      if (moduleId != (byte) 0)
+      if (moduleId != 0)
         return;
-      LicensesBinaryEndpoint.StoreProxyIfNeeded(methodId, buffer, this.mProxies, (IModuleEndpoint) this);
+      LicensesBinaryEndpoint.StoreProxyIfNeeded(methodId, buffer, this.mProxies, this);
     }
 
     public static void StoreProxyIfNeeded(int methodId, ArraySegment<byte> buffer, Dictionary<int, List<int>> proxies, IModuleEndpoint endpoint)
@@ -220,20 +219,19 @@ namespace Ixvera.IFace.Licenses
           }
           else
           {
-            int num = webSocketReceiveResult.Count;
+            int count = webSocketReceiveResult.Count;
             while (!webSocketReceiveResult.EndOfMessage)
             {
-              if (num >= 1048576)
+              if (count >= receiveBuffer.Length)
               {
-                string closeStatusDescription = string.Format("Maximum message size: {0} bytes.", (object) 1048576);
-                await this.mSocket.CloseAsync(WebSocketCloseStatus.MessageTooBig, closeStatusDescription, CancellationToken.None);
+                await this.mSocket.CloseAsync(WebSocketCloseStatus.MessageTooBig, string.Format("Maximum message size: {0} bytes.", receiveBuffer.Length), CancellationToken.None);
                 return;
               }
-              webSocketReceiveResult = await this.mSocket.ReceiveAsync(new ArraySegment<byte>(receiveBuffer, num, 1048576 - num), CancellationToken.None);
-              num += webSocketReceiveResult.Count;
+              webSocketReceiveResult = await this.mSocket.ReceiveAsync(new ArraySegment<byte>(receiveBuffer, count, receiveBuffer.Length - count), CancellationToken.None);
+              count += webSocketReceiveResult.Count;
             }
-            byte[] buffer = new byte[num];
-            Buffer.BlockCopy((Array) receiveBuffer, 0, (Array) buffer, 0, num);
+            byte[] buffer = new byte[count];
+            Buffer.BlockCopy(receiveBuffer, 0, buffer, 0, count);
             if (this.mConnected && buffer[0] == LicensesBinaryEndpoint.OUTGOING)
             {
               int id = BitConverter.ToInt32(buffer, 1);
@@ -244,11 +242,11 @@ namespace Ixvera.IFace.Licenses
               byte moduleId = buffer[9];
               int methodId = BitConverter.ToInt32(buffer, 10);
               ByteStream message = this.mConnection.Send(byteStream, true);
-              ArraySegment<byte> buffer1 = this.PrependDirectionAndId(LicensesBinaryEndpoint.OUTGOING, id, message);
+              ArraySegment<byte> reply = this.PrependDirectionAndId(LicensesBinaryEndpoint.OUTGOING, id, message);
               this.mConnection.Free(message);
               this.RemoveProxyIfNeeded(proxyId, moduleId, methodId, buffer);
-              this.StoreProxyIfNeeded(moduleId, methodId, buffer1);
-              this.mSendQueue.Add(buffer1);
+              this.StoreProxyIfNeeded(moduleId, methodId, reply);
+              this.mSendQueue.Add(reply);
             }
           }
         }
