@@ -8,15 +8,15 @@ namespace Ixvera.IFace.Licenses
   {
     public static void FindProxies(ArraySegment<byte> buffer, ref int offset, Dictionary<int, List<int>> proxies, IModuleEndpoint endpoint)
     {
-      int int32 = BitConverter.ToInt32(buffer.Array, offset);
-      if (proxies.ContainsKey(int32))
-        proxies[int32][0] = proxies[int32][0] + 1;
+      int stubId = BitConverter.ToInt32(buffer.Array, offset);
+      if (proxies.ContainsKey(stubId))
+        proxies[stubId][0] = proxies[stubId][0] + 1;
       else
-        proxies.Add(int32, new List<int>()
+        proxies.Add(stubId, new List<int>()
         {
           1,
           endpoint.GetModuleId("licenses"),
-          1
+          (int) MethodId.DUMMY__REMOVE_REF
         });
       offset += 4;
     }

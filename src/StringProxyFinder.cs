@@ -8,8 +8,8 @@ namespace Ixvera.IFace.Licenses
   {
     public static void FindProxies(ArraySegment<byte> buffer, ref int offset, Dictionary<int, List<int>> proxies, IModuleEndpoint endpoint)
     {
-      int int32 = BitConverter.ToInt32(buffer.Array, offset);
-      offset += 4 + int32;
+      int length = BitConverter.ToInt32(buffer.Array, offset);
+      offset += 4 + length;
     }
   }
 }
