@@ -48,17 +48,17 @@ namespace Ixvera.IFace.Licenses
             Dus.Init("W3WP_LicensesEndpoint");
             this.SetExceptionHandling();
             LicensesBinaryEndpoint.setNativeDebugHandler();
-            Dus.Trace1("Current working directory = " + Environment.CurrentDirectory, "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 55, ".ctor");
+            Dus.Trace1("Current working directory = " + Environment.CurrentDirectory, "DUS");
             return;
           }
-          Dus.Trace1("Already initialized", "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 59, ".ctor");
+          Dus.Trace1("Already initialized", "DUS");
         }
       }
     }
 
     private void SetExceptionHandling()
     {
-      Dus.Trace1("", "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 82, "SetExceptionHandling");
+      Dus.Trace1("", "DUS");
       AppDomain.CurrentDomain.UnhandledException += this.CurrentDomain_UnhandledException;
       TaskScheduler.UnobservedTaskException += this.TaskScheduler_UnobservedTaskException;
     }
@@ -70,8 +70,8 @@ namespace Ixvera.IFace.Licenses
       if (Interlocked.Exchange(ref unhandledExceptionCount, 1) != 0)
         return;
       Exception exceptionObject = e.ExceptionObject as Exception;
-      Dus.Trace1(string.Format("Unhandled domain exception:{0}", exceptionObject.Message), "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 100, "CurrentDomain_UnhandledException");
-      Dus.UnhandledException(sender, exceptionObject, "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 101, "CurrentDomain_UnhandledException");
+      Dus.Trace1(string.Format("Unhandled domain exception:{0}", exceptionObject.Message), "DUS");
+      Dus.UnhandledException(sender, exceptionObject, "DUS");
     }
 
     [SecurityCritical]
@@ -80,8 +80,8 @@ namespace Ixvera.IFace.Licenses
     {
       if (Interlocked.Exchange(ref unhandledExceptionCount, 1) != 0)
         return;
-      Dus.Trace1(string.Format("Unobserved task exception:{0}", e.Exception.Message), "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 112, "TaskScheduler_UnobservedTaskException");
-      Dus.UnhandledException(sender, e.Exception, "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 113, "TaskScheduler_UnobservedTaskException");
+      Dus.Trace1(string.Format("Unobserved task exception:{0}", e.Exception.Message), "DUS");
+      Dus.UnhandledException(sender, e.Exception, "DUS");
     }
 
     public int GetModuleId(string moduleName)
@@ -139,7 +139,7 @@ namespace Ixvera.IFace.Licenses
       }
       catch (Exception ex)
       {
-        Dus.NonFatalException(ex, "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 182, "OnClose");
+        Dus.NonFatalException(ex, "DUS");
       }
       finally
       {
@@ -290,7 +290,7 @@ namespace Ixvera.IFace.Licenses
       }
       catch (Exception ex)
       {
-        Dus.NonFatalException(ex, "DUS", "C:\\agent01\\_work\\5\\b\\Release_x64\\interfaces\\InterMediates\\licenses.ifcodegen\\generated\\ts3\\licenses\\ts3\\cs\\src\\LicensesBinaryEndpoint.cs", 370, "Disconnected");
+        Dus.NonFatalException(ex, "DUS");
       }
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for the maker's Ixvera.Proglibs.Dus trace library (no registry serves it): traces go
 // to standard error, and a failed assertion or a fatal error traces and throws.
 using System;
+using System.Runtime.CompilerServices;
 
 namespace Ixvera.Proglibs.Dus
 {
@@ -15,7 +16,7 @@ namespace Ixvera.Proglibs.Dus
         }
 
         ///<summary>Writes one trace line to standard error.</summary>
-        public static void Trace1(string message, string category, string file, int line, string method)
+        public static void Trace1(string message, string category, [CallerFilePath] string file = "", [CallerLineNumber] int line = 0, [CallerMemberName] string method = "")
         {
             Console.Error.WriteLine("[" + sName + "] " + category + " " + method + ": " + message);
         }
@@ -35,12 +36,12 @@ namespace Ixvera.Proglibs.Dus
             throw new InvalidOperationException(message);
         }
 
-        public static void NonFatalException(Exception exception, string category, string file, int line, string method)
+        public static void NonFatalException(Exception exception, string category, [CallerFilePath] string file = "", [CallerLineNumber] int line = 0, [CallerMemberName] string method = "")
         {
             Trace1(exception.ToString(), category, file, line, method);
         }
 
-        public static void UnhandledException(object sender, Exception exception, string category, string file, int line, string method)
+        public static void UnhandledException(object sender, Exception exception, string category, [CallerFilePath] string file = "", [CallerLineNumber] int line = 0, [CallerMemberName] string method = "")
         {
             Trace1("Unhandled: " + exception, category, file, line, method);
         }
